@@ -372,8 +372,8 @@ namespace FENTATRO.FrameworkV2.DataLayer
                                 item.CallOnExecuting();
                                 cmd = this.CreateCommand(item.Sql, conn, item.Parameters);
                                 cmd.CommandType = item.CommandType;
-                                // Only the non-query case gets tran; the scalar, reader and data
-                                // set cases below never set it.
+                                // Every case gives its command tran, since a provider refuses a
+                                // command without it on a connection with a pending transaction.
                                 cmd.Transaction = tran;
                                 item.SetResult = cmd.ExecuteNonQuery();
                                 item.CallOnExecuted();
@@ -382,6 +382,7 @@ namespace FENTATRO.FrameworkV2.DataLayer
                                 item.CallOnExecuting();
                                 cmd = this.CreateCommand(item.Sql, conn, item.Parameters);
                                 cmd.CommandType = item.CommandType;                                
+                                cmd.Transaction = tran;
                                 item.SetResult = cmd.ExecuteScalar();
                                 item.CallOnExecuted();
                                 break;
@@ -389,6 +390,7 @@ namespace FENTATRO.FrameworkV2.DataLayer
                                 item.CallOnExecuting();
                                 cmd = this.CreateCommand(item.Sql, conn, item.Parameters);
                                 cmd.CommandType = item.CommandType;                                
+                                cmd.Transaction = tran;
                                 // The reader stays open on the shared connection; while it is open
                                 // most providers refuse further commands on that connection.
                                 item.SetResult = cmd.ExecuteReader();
@@ -399,6 +401,7 @@ namespace FENTATRO.FrameworkV2.DataLayer
                                 DataSet ds = new DataSet();
                                 // Fill uses the already open connection and leaves it open.
                                 IDataAdapter adapter = this.CreateAdapter(item.Sql, item.CommandType, conn, item.Parameters);
+                                ((IDbDataAdapter)adapter).SelectCommand.Transaction = tran;
                                 adapter.Fill(ds);
                                 item.SetResult = ds;
                                 item.CallOnExecuted();
@@ -453,7 +456,7 @@ namespace FENTATRO.FrameworkV2.DataLayer
                             item.CallOnExecuting();
                             cmd = this.CreateCommand(item.Sql, connection, item.Parameters);
                             cmd.CommandType = item.CommandType;
-                            // As in the other overload, only non-query items are given tran.
+                            // As in the other overload, every item is given tran.
                             cmd.Transaction = tran;
                             item.SetResult = cmd.ExecuteNonQuery();
                             item.CallOnExecuted();
@@ -462,6 +465,7 @@ namespace FENTATRO.FrameworkV2.DataLayer
                             item.CallOnExecuting();
                             cmd = this.CreateCommand(item.Sql, connection, item.Parameters);
                             cmd.CommandType = item.CommandType;
+                            cmd.Transaction = tran;
                             item.SetResult = cmd.ExecuteScalar();
                             item.CallOnExecuted();
                             break;
@@ -469,6 +473,7 @@ namespace FENTATRO.FrameworkV2.DataLayer
                             item.CallOnExecuting();
                             cmd = this.CreateCommand(item.Sql, connection, item.Parameters);
                             cmd.CommandType = item.CommandType;
+                            cmd.Transaction = tran;
                             item.SetResult = cmd.ExecuteReader();
                             item.CallOnExecuted();
                             break;
@@ -476,6 +481,7 @@ namespace FENTATRO.FrameworkV2.DataLayer
                             item.CallOnExecuting();
                             DataSet ds = new DataSet();
                             IDataAdapter adapter = this.CreateAdapter(item.Sql, item.CommandType, connection, item.Parameters);
+                            ((IDbDataAdapter)adapter).SelectCommand.Transaction = tran;
                             adapter.Fill(ds);
                             item.SetResult = ds;
                             item.CallOnExecuted();
