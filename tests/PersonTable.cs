@@ -9,15 +9,22 @@ using Xunit;
 namespace DataLayer.Tests
 {
     /// <summary>
-    /// Gives each test an empty Person table in the DefaultDatabase of App.config (SQLite through
-    /// ODBC, so parameters bind by position).
+    /// Gives each test an empty Person table, by default in the DefaultDatabase of App.config
+    /// (SQLite through ODBC, so parameters bind by position).
     /// </summary>
     public abstract class PersonTable
     {
-        protected readonly DataAccess Db = DataAccess.DefaultInstance;
+        protected readonly DataAccess Db;
+        protected readonly string InsertSql;
 
-        protected PersonTable()
+        protected PersonTable() : this(DataAccess.DefaultInstance, "INSERT INTO Person ([Id], [Name], [City]) VALUES (?, ?, ?)")
         {
+        }
+
+        protected PersonTable(DataAccess db, string insertSql)
+        {
+            Db = db;
+            InsertSql = insertSql;
             Db.ExecuteNonQuery("DROP TABLE IF EXISTS Person");
             Db.ExecuteNonQuery("CREATE TABLE Person ([Id] INTEGER PRIMARY KEY, [Name] TEXT NOT NULL, [City] TEXT)");
         }
@@ -27,8 +34,6 @@ namespace DataLayer.Tests
             return new IDataParameter[] { Db.CreateDataParameter("Id", DbType.Int32, id),
                 Db.CreateDataParameter("Name", DbType.String, name), Db.CreateDataParameter("City", DbType.String, city) };
         }
-
-        protected const string InsertSql = "INSERT INTO Person ([Id], [Name], [City]) VALUES (?, ?, ?)";
 
         protected int Count()
         {
