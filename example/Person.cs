@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using FENTATRO.FrameworkV2.DataLayer;
 
 namespace DataLayerExample
@@ -187,7 +188,7 @@ namespace DataLayerExample
 
         private static string Markers(int count)
         {
-            return string.Join(",", new string('?', count).ToCharArray());
+            return string.Join(",", Enumerable.Repeat("?", count));
         }
     }
 }
