@@ -391,9 +391,11 @@ namespace FENTATRO.FrameworkV2.DataLayer
                                 cmd = this.CreateCommand(item.Sql, conn, item.Parameters);
                                 cmd.CommandType = item.CommandType;                                
                                 cmd.Transaction = tran;
-                                // The reader stays open on the shared connection; while it is open
-                                // most providers refuse further commands on that connection.
-                                item.SetResult = cmd.ExecuteReader();
+                                // The rows are read into a data set here, so the reader handed back
+                                // outlives the connection and leaves it free for the next items.
+                                DataSet rows = new DataSet();
+                                using (IDataReader reader = cmd.ExecuteReader()) while (!reader.IsClosed) rows.Tables.Add().Load(reader);
+                                item.SetResult = rows.CreateDataReader();
                                 item.CallOnExecuted();
                                 break;
                             case ExecuteTypes.ExecuteDataSet:
@@ -474,7 +476,9 @@ namespace FENTATRO.FrameworkV2.DataLayer
                             cmd = this.CreateCommand(item.Sql, connection, item.Parameters);
                             cmd.CommandType = item.CommandType;
                             cmd.Transaction = tran;
-                            item.SetResult = cmd.ExecuteReader();
+                            DataSet rows = new DataSet();
+                            using (IDataReader reader = cmd.ExecuteReader()) while (!reader.IsClosed) rows.Tables.Add().Load(reader);
+                            item.SetResult = rows.CreateDataReader();
                             item.CallOnExecuted();
                             break;
                         case ExecuteTypes.ExecuteDataSet:

@@ -139,20 +139,18 @@ namespace DataLayer.Tests
             ExecuteBatchItem reader = new ExecuteBatchItem("SELECT [Name] FROM Person", ExecuteTypes.ExecuteReader);
             ExecuteBatchItem dataSet = new ExecuteBatchItem("SELECT [City] FROM Person", null, ExecuteTypes.ExecuteDataSet);
             List<string> events = new List<string>();
-            string readName = null;
             insert.OnExecuting += (sender, e) => events.Add("executing");
             insert.OnExecuted += (sender, e) => events.Add("executed " + ((ExecuteBatchItem)sender).Result);
-            // The reader must be read and closed before the next item uses the connection.
-            reader.OnExecuted += (sender, e) =>
-            {
-                using (IDataReader r = (IDataReader)reader.Result) { r.Read(); readName = (string)r["Name"]; }
-            };
 
-            Db.ExecuteBatch(new List<ExecuteBatchItem> { insert, scalar, reader, dataSet }, true);
+            Db.ExecuteBatch(new List<ExecuteBatchItem> { insert, reader, scalar, dataSet }, true);
 
             Assert.Equal(new[] { "executing", "executed 1" }, events);
             Assert.Equal(1, Convert.ToInt32(scalar.Result));
-            Assert.Equal("Ada", readName);
+            using (IDataReader r = (IDataReader)reader.Result)
+            {
+                Assert.True(r.Read());
+                Assert.Equal("Ada", r["Name"]);
+            }
             Assert.Equal("London", ((DataSet)dataSet.Result).Tables[0].Rows[0]["City"]);
             Assert.Equal(1, Count());
         }
