@@ -24,11 +24,9 @@ namespace DataLayerExample
     public class PersonProvider : DataProvider<Person>
     {
         private static readonly string[] _allColumns = { "Id", "Name", "City" };
-        private DataAccess _dataAccess;
 
         public PersonProvider()
         {
-            _dataAccess = DataAccess.DefaultInstance;
         }
 
         public PersonProvider(string dbName)

@@ -18,6 +18,11 @@ namespace FENTATRO.FrameworkV2.DataLayer
         /// type, so each T gets its own.
         /// </summary>
         protected static Dictionary<Type, Type> _typeMapping = new Dictionary<Type, Type>();
+
+        /// <summary>
+        /// The database the provider works on; a provider made for a named database sets it.
+        /// </summary>
+        protected DataAccess _dataAccess = DataAccess.DefaultInstance;
        
         #region DataAccess sugar methods
 
@@ -92,9 +97,7 @@ namespace FENTATRO.FrameworkV2.DataLayer
         /// <returns></returns>
         public virtual List<T> Select(string sql, params IDataParameter[] parameters)
         {            
-            // Always runs against the default database, even for a provider made for a named
-            // database.
-            IDataReader reader = DataAccess.DefaultInstance.ExecuteReader(sql, parameters);
+            IDataReader reader = this._dataAccess.ExecuteReader(sql, parameters);
             // The reader closes its connection when disposed, so CreateEntities must dispose it.
             return this.CreateEntities(reader);
         }

@@ -49,6 +49,17 @@ namespace DataLayer.Tests
         }
 
         [Fact]
+        public void DataProvider_ForANamedDatabase_SelectsFromThatDatabase()
+        {
+            DataAccess other = DataAccess.Create("Other");
+            other.ExecuteNonQuery("DROP TABLE IF EXISTS Person");
+            other.ExecuteNonQuery("CREATE TABLE Person ([Id] INTEGER PRIMARY KEY, [Name] TEXT NOT NULL, [City] TEXT)");
+            other.ExecuteNonQuery(InsertSql, Row(1, "Ada", "London"));
+
+            Assert.Equal("Ada", Assert.Single(DataProvider<Person>.GetInstance("Other").Select("SELECT * FROM Person")).Name);
+        }
+
+        [Fact]
         public void CreateSelectColumns_BracketsAndJoinsTheNames()
         {
             Assert.Equal("[Id],[Name]", DataProvider<Person>.GetInstance().CreateSelectColumns(new[] { "Id", "Name" }));
