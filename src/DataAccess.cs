@@ -535,8 +535,6 @@ namespace FENTATRO.FrameworkV2.DataLayer
             {
                 throw new ConfigurationErrorsException("Configuration Section <connectionStrings> has NOT Configured!");
             }
-            // If the name is not found the indexer returns null and the ProviderName read below
-            // throws NullReferenceException.
             ConnectionStringSettings connStrSettings = null;
             if (string.IsNullOrEmpty(dbName))
             {
@@ -545,10 +543,19 @@ namespace FENTATRO.FrameworkV2.DataLayer
                 if (defaultConnectionName != null)
                     connStrSettings = ConfigurationManager.ConnectionStrings[defaultConnectionName];
                 else
-                    connStrSettings = ConfigurationManager.ConnectionStrings[0];
+                {
+                    // The first entry of the program's own file; machine-level entries come before it.
+                    string configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).FilePath;
+                    foreach (ConnectionStringSettings entry in settings)
+                        if (connStrSettings == null && entry.ElementInformation.Source == configFile) connStrSettings = entry;
+                }
             }
             else
                 connStrSettings = ConfigurationManager.ConnectionStrings[dbName];
+            if (connStrSettings == null)
+            {
+                throw new ConfigurationErrorsException("Connection String '" + dbName + "' has NOT Configured in <connectionStrings>!");
+            }
 
             string providerName = connStrSettings.ProviderName;
 

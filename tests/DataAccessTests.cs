@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data;
 using System.Data.Odbc;
 using FENTATRO.FrameworkV2.DataLayer;
@@ -18,6 +19,26 @@ namespace DataLayer.Tests
             // The first entry is SqlServer; DefaultDatabase names the ODBC one.
             Assert.IsType<OdbcDataAccess>(DataAccess.Create());
             Assert.IsType<OdbcDataAccess>(DataAccess.DefaultInstance);
+        }
+
+        [Fact]
+        public void CreateWithoutTheSetting_UsesTheFirstEntryOfTheProgramsFile()
+        {
+            // The machine-level LocalSqlServer entry stands before the entries of App.config.
+            Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            config.AppSettings.Settings.Remove("DefaultDatabase");
+            config.Save();
+            ConfigurationManager.RefreshSection("appSettings");
+            try
+            {
+                Assert.Contains("14330", DataAccess.Create().CreateConnection().ConnectionString);
+            }
+            finally
+            {
+                config.AppSettings.Settings.Add("DefaultDatabase", "Sqlite");
+                config.Save();
+                ConfigurationManager.RefreshSection("appSettings");
+            }
         }
 
         [Fact]
