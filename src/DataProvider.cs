@@ -153,8 +153,8 @@ namespace FENTATRO.FrameworkV2.DataLayer
 
         private static void InitTypeMapping()
         {
-            // Filled only when empty, with no lock, so two threads on first use can both fill it,
-            // and the second Add throws on a duplicate key.
+            // Filled only when empty, under a lock, so two threads on first use fill it once.
+            lock (_typeMapping)
             if (_typeMapping.Keys.Count == 0)
             {
                 // Only the assembly that declares T is searched, so a provider must live alongside

@@ -11,8 +11,7 @@ namespace FENTATRO.FrameworkV2.DataLayer
     public class DatabaseSession : IDisposable
     {
         /// <summary>
-        /// Keyed by managed thread id, so one thread can hold one session; the dictionary has no
-        /// lock, so concurrent threads can corrupt it.
+        /// Keyed by managed thread id, so one thread can hold one session; every use locks it.
         /// </summary>
         private static Dictionary<int, DatabaseSession> _sessionCache = new Dictionary<int, DatabaseSession>();
 
@@ -32,8 +31,8 @@ namespace FENTATRO.FrameworkV2.DataLayer
             _connection.Open();
             _sessionKey = Thread.CurrentThread.ManagedThreadId;
             // A second session on the same thread before the first is disposed makes Add throw
-            // ArgumentException, leaving the new connection open.
-            _sessionCache.Add(_sessionKey, this);
+            // ArgumentException, after the new connection is released.
+            Register();
         }
 
         /// <summary>
@@ -49,7 +48,23 @@ namespace FENTATRO.FrameworkV2.DataLayer
                 _connection = dataAccess.CreateConnection();
                 _connection.Open();
                 _sessionKey = Thread.CurrentThread.ManagedThreadId;
-                _sessionCache.Add(_sessionKey, this);
+                Register();
+            }
+        }
+
+        private void Register()
+        {
+            lock (_sessionCache)
+            {
+                try
+                {
+                    _sessionCache.Add(_sessionKey, this);
+                }
+                catch
+                {
+                    _connection.Dispose();
+                    throw;
+                }
             }
         }
 
@@ -105,7 +120,7 @@ namespace FENTATRO.FrameworkV2.DataLayer
                 {
                     _connection.Close();
                     _connection.Dispose();
-                    _sessionCache.Remove(_sessionKey);
+                    lock (_sessionCache) _sessionCache.Remove(_sessionKey);
                 }
             }
             else
@@ -113,7 +128,7 @@ namespace FENTATRO.FrameworkV2.DataLayer
                 // With no transaction begun, each statement has already committed on its own.
                 _connection.Close();
                 _connection.Dispose();
-                _sessionCache.Remove(_sessionKey);
+                lock (_sessionCache) _sessionCache.Remove(_sessionKey);
             }
         }
 
@@ -125,6 +140,7 @@ namespace FENTATRO.FrameworkV2.DataLayer
         {
             // Looks up only the calling thread, so work moved to another thread does not see this
             // session.
+            lock (_sessionCache)
             if (_sessionCache.ContainsKey(Thread.CurrentThread.ManagedThreadId))
                 return _sessionCache[Thread.CurrentThread.ManagedThreadId];
             else
