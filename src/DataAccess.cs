@@ -296,6 +296,9 @@ namespace FENTATRO.FrameworkV2.DataLayer
                 }
                 catch  
                 {
+                    // No reader holds the connection then, so it is released here.
+                    cmd.Connection.Dispose();
+                    cmd.Dispose();
                     throw;
                 }
             }
