@@ -550,7 +550,11 @@ namespace FENTATRO.FrameworkV2.DataLayer
                     // The first entry of the program's own file; machine-level entries come before it.
                     string configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).FilePath;
                     foreach (ConnectionStringSettings entry in settings)
-                        if (connStrSettings == null && entry.ElementInformation.Source == configFile) connStrSettings = entry;
+                    {
+                        if (entry.ElementInformation.Source != configFile) continue;
+                        connStrSettings = entry;
+                        break;
+                    }
                 }
             }
             else
