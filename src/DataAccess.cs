@@ -19,7 +19,7 @@ namespace FENTATRO.FrameworkV2.DataLayer
         #region Create Connection/Command
         
         /// <summary>
-        /// Create a IbConnection instance for different ProviderType
+        /// Create a IDbConnection instance for different ProviderType
         /// </summary>        
         public abstract IDbConnection CreateConnection();
 
@@ -43,14 +43,14 @@ namespace FENTATRO.FrameworkV2.DataLayer
         public abstract IDataAdapter CreateAdapter(string sql, CommandType commandType, IDbConnection connection, params IDataParameter[] parameters);
 
         /// <summary>
-        /// Creater a IbCommand instance for different ProviderType
+        /// Create a IDbCommand instance for different ProviderType
         /// </summary>
         /// <param name="sql">SqlStatement</param>
         /// <returns></returns>
         public abstract IDbCommand CreateCommand(string sql);
 
         /// <summary>
-        /// Creater a IbCommand instance for different ProviderType
+        /// Create a IDbCommand instance for different ProviderType
         /// </summary>
         /// <param name="sql">SqlStatement</param>
         /// <param name="parameters">Statemnet parameters</param>
@@ -58,7 +58,7 @@ namespace FENTATRO.FrameworkV2.DataLayer
         public abstract IDbCommand CreateCommand(string sql, params IDataParameter[] parameters);
 
         /// <summary>
-        /// Create a IbCommand instance for different ProviderType
+        /// Create a IDbCommand instance for different ProviderType
         /// </summary>
         /// <param name="sql">SqlStatement</param>
         /// <param name="connection">Connection</param>
@@ -513,7 +513,7 @@ namespace FENTATRO.FrameworkV2.DataLayer
         #region Helper Method
 
         /// <summary>
-        /// Create a instance for Sql Server
+        /// Create an instance for the database configured in connectionStrings
         /// </summary>
         /// <returns></returns>
         public static DataAccess Create()
@@ -524,7 +524,7 @@ namespace FENTATRO.FrameworkV2.DataLayer
         }
 
         /// <summary>
-        /// Create a instance for Sql Server
+        /// Create an instance for the database configured in connectionStrings
         /// </summary>
         /// <returns></returns>
         public static DataAccess Create(string dbName)

@@ -43,7 +43,7 @@ namespace FENTATRO.FrameworkV2.DataLayer.OleDb
         }
 
         /// <summary>
-        /// Create a IbCommand instance for OleDb
+        /// Create a IDbCommand instance for OleDb
         /// </summary>
         /// <param name="sql">SqlStatement</param>
         /// <param name="parameters">Statemnet parameters</param>
@@ -69,7 +69,7 @@ namespace FENTATRO.FrameworkV2.DataLayer.OleDb
         }
 
         /// <summary>
-        /// Create a IbCommand instance for OleDb
+        /// Create a IDbCommand instance for OleDb
         /// </summary>
         /// <param name="sql">SqlStatement</param>
         /// <param name="connection">Sql Connection</param>
@@ -95,7 +95,7 @@ namespace FENTATRO.FrameworkV2.DataLayer.OleDb
         /// Create a OleDbDataAdapter for OleDb
         /// </summary>
         /// <param name="sql">SqlStatement</param>
-        /// <param name="commandType">PreparedCommand</param>
+        /// <param name="commandType">CommandType</param>
         /// <param name="parameters">Statemnet parameters</param>
         /// <returns></returns>
         public override IDataAdapter CreateAdapter(string sql, CommandType commandType, params IDataParameter[] parameters)
@@ -118,7 +118,7 @@ namespace FENTATRO.FrameworkV2.DataLayer.OleDb
         /// Create a OleDbDataAdapter for OleDb
         /// </summary>
         /// <param name="sql">SqlStatement</param>
-        /// <param name="commandType">PreparedCommand</param>
+        /// <param name="commandType">CommandType</param>
         /// <param name="parameters">Statemnet parameters</param>
         /// <returns></returns>
         public override IDataAdapter CreateAdapter(string sql, CommandType commandType, IDbConnection connection, params IDataParameter[] parameters)

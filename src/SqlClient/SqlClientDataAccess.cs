@@ -43,7 +43,7 @@ namespace FENTATRO.FrameworkV2.DataLayer.SqlClient
         }
 
         /// <summary>
-        /// Create a IbCommand instance for different ProviderType
+        /// Create a IDbCommand instance for different ProviderType
         /// </summary>
         /// <param name="sql">SqlStatement</param>
         /// <param name="parameters">Statemnet parameters</param>
@@ -69,7 +69,7 @@ namespace FENTATRO.FrameworkV2.DataLayer.SqlClient
         }
 
         /// <summary>
-        /// Create a IbCommand instance for different ProviderType
+        /// Create a IDbCommand instance for different ProviderType
         /// </summary>
         /// <param name="sql">SqlStatement</param>
         /// <param name="connection">Sql Connection</param>
@@ -97,7 +97,7 @@ namespace FENTATRO.FrameworkV2.DataLayer.SqlClient
         /// Create a SqlDataAdapter for SQL Server
         /// </summary>
         /// <param name="sql">SqlStatement</param>
-        /// <param name="commandType">PreparedCommand</param>
+        /// <param name="commandType">CommandType</param>
         /// <param name="parameters">Statemnet parameters</param>
         /// <returns></returns>
         public override IDataAdapter CreateAdapter(string sql, CommandType commandType, params IDataParameter[] parameters)
@@ -120,7 +120,7 @@ namespace FENTATRO.FrameworkV2.DataLayer.SqlClient
         /// Create a SqlDataAdapter for SQL Server
         /// </summary>
         /// <param name="sql">SqlStatement</param>
-        /// <param name="commandType">PreparedCommand</param>
+        /// <param name="commandType">CommandType</param>
         /// <param name="parameters">Statemnet parameters</param>
         /// <returns></returns>
         public override IDataAdapter CreateAdapter(string sql, CommandType commandType,IDbConnection connection, params IDataParameter[] parameters)
