@@ -605,7 +605,7 @@ namespace FENTATRO.FrameworkV2.DataLayer
                 // The name compare is ordinal and case-sensitive, while the indexer lookup that
                 // follows may ignore case.
                 if (reader.GetName(i) == columnName)
-                    return reader[columnName] == DBNull.Value ? false : true;                    
+                    return reader[columnName] != DBNull.Value;                    
             }
             return false;
         }
